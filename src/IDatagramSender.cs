@@ -1,0 +1,7 @@
+namespace Google.Play.Games.Ipc
+{
+    public interface IDatagramSender<TDatagram>
+    {
+        void Send(TDatagram datagram);
+    }
+}

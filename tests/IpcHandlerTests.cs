@@ -13,6 +13,10 @@ namespace Google.Play.Games.Ipc.Tests
     {
         private static readonly UpperCaseMethod Method = UpperCaseMethod.Instance;
 
+        private static readonly RequestHandler<UpperCaseRequest, UpperCaseResponse, Datagram>
+            UpperCase = (request, responder) =>
+                responder.Respond(new UpperCaseResponse { Text = request.Text.ToUpper() });
+
         [Theory]
         [InlineData("sync")]
         [InlineData("async")]
@@ -97,8 +101,7 @@ namespace Google.Play.Games.Ipc.Tests
             {
                 RegisterUpperCase(client);
                 var manager = new IpcRequestHandlerManager<Datagram>(server);
-                manager.RegisterRequestHandler(Method, (request, responder) =>
-                    responder.Respond(new UpperCaseResponse { Text = request.Text.ToUpper() }));
+                manager.RegisterRequestHandler(Method, UpperCase);
                 await Task.WhenAll(server.StartHandshakeAsync(), client.StartHandshakeAsync());
 
                 Assert.Equal("HI", await UpperCaseAsync(client, "hi"));
@@ -173,8 +176,7 @@ namespace Google.Play.Games.Ipc.Tests
         }
 
         private static void RegisterUpperCase(IpcHandler<Datagram> handler) =>
-            handler.RegisterRequestHandler(Method, (request, responder) =>
-                responder.Respond(new UpperCaseResponse { Text = request.Text.ToUpper() }));
+            handler.RegisterRequestHandler(Method, UpperCase);
 
         private static Task<string> UpperCaseAsync(IpcHandler<Datagram> handler, string text)
         {

@@ -131,12 +131,11 @@ namespace Google.Play.Games.Ipc
         {
             if (!_disposed)
             {
+                _disposed = true;
                 _connectionCanceler.Cancel();
                 _connectionCanceler.Dispose();
                 Interlocked.Exchange(ref _namedPipe, null)?.Dispose();
             }
-
-            _disposed = true;
         }
     }
 }

@@ -92,6 +92,8 @@ namespace Google.Play.Games.Ipc
 
         private bool _outboxWorkerActive = false;
         private bool _disposed = false;
+        // Bytes read so far into the buffer that the inbox worker is filling.
+        private int _inboxBytesRead = 0;
 
         /// <summary>
         /// True if this IpcHandler has been Invalidated, which scuttles all
@@ -506,10 +508,15 @@ namespace Google.Play.Games.Ipc
                     return;
                 }
 
-                if (numBytesRead < 4)
+                // A pipe read may return only part of the bytes asked for; read the rest.
+                _inboxBytesRead += numBytesRead;
+                if (_inboxBytesRead < 4)
                 {
-                    throw new System.IO.IOException("Did not receive full 4 bytes");
+                    _inStream.BeginRead(frameLengthBuffer, _inboxBytesRead, 4 - _inboxBytesRead,
+                                        ReceivedFrameLength, frameLengthBuffer);
+                    return;
                 }
+                _inboxBytesRead = 0;
                 int frameLength = BitConverter.ToInt32(frameLengthBuffer, 0);
                 if (frameLength < 0)
                 {
@@ -548,10 +555,14 @@ namespace Google.Play.Games.Ipc
                     return;
                 }
 
-                if (numBytesRead < delimitedBuffer.Length)
+                _inboxBytesRead += numBytesRead;
+                if (_inboxBytesRead < delimitedBuffer.Length)
                 {
-                    throw new System.IO.IOException("Did not get full datagram payload");
+                    _inStream.BeginRead(delimitedBuffer, _inboxBytesRead,
+                        delimitedBuffer.Length - _inboxBytesRead, ReceivedDatagram, delimitedBuffer);
+                    return;
                 }
+                _inboxBytesRead = 0;
 
                 datagram = _datagramParser.ParseFrom(delimitedBuffer);
             }

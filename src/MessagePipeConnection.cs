@@ -179,6 +179,9 @@ namespace Google.Play.Games.Ipc
         {
             if (!_disposed)
             {
+                // Set before cleanup, so a pending read or write that fails as the pipe is
+                // disposed does not cancel the source that Dispose tears down.
+                _disposed = true;
                 _connectionCanceler.Cancel();
                 // Ignore the cancellation exceptions, if there's any:
                 // https://docs.microsoft.com/en-us/previous-versions/dd997364(v=vs.110)
@@ -186,10 +189,6 @@ namespace Google.Play.Games.Ipc
 
                 Interlocked.Exchange(ref _namedPipe, null)?.Dispose();
             }
-
-            // Set after cleanup, so the Connected setter does not cancel the source while Dispose
-            // tears it down.
-            _disposed = true;
         }
     }
 }

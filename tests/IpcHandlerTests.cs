@@ -43,6 +43,22 @@ namespace Google.Play.Games.Ipc.Tests
         }
 
         [Fact]
+        public async Task RequestLargerThanThePipeBufferIsAnswered()
+        {
+            var (server, client) = await ConnectAsync();
+            using (server)
+            using (client)
+            {
+                RegisterUpperCase(server);
+                await Task.WhenAll(server.StartHandshakeAsync(), client.StartHandshakeAsync());
+
+                // The datagram and its response each arrive in several reads.
+                Assert.Equal(new string('A', 1000000),
+                    await UpperCaseAsync(client, new string('a', 1000000)));
+            }
+        }
+
+        [Fact]
         public async Task EveryResponseUntilTheTerminalOneIsCalledBack()
         {
             var (server, client) = await ConnectAsync();

@@ -23,7 +23,6 @@ namespace Google.Play.Games.Ipc
         {
             Require.NotNull(byteWriter);
             Require.NotNull(bytes);
-            CancellationToken combinedToken = token;
             byte[] lengthBytes = BitConverter.GetBytes(bytes.Length);
             // Convert to big endian.
             if (BitConverter.IsLittleEndian)
@@ -31,17 +30,16 @@ namespace Google.Play.Games.Ipc
                 Array.Reverse(lengthBytes);
             }
 
-            await byteWriter.WriteAsync(lengthBytes, combinedToken);
-            await byteWriter.WriteAsync(bytes, combinedToken);
+            await byteWriter.WriteAsync(lengthBytes, token);
+            await byteWriter.WriteAsync(bytes, token);
         }
 
         public async Task<byte[]> ReadAsync(IAsyncByteReader byteReader, CancellationToken token)
         {
             Require.NotNull(byteReader);
-            CancellationToken combinedToken = token;
             byte[] frameLengthBuffer = new byte[ReservedBytesForFrameLength];
             // The system is only 32-bit, so 32-bits is all we ever need
-            if (!await FillBufferAsync(byteReader, frameLengthBuffer, combinedToken))
+            if (!await FillBufferAsync(byteReader, frameLengthBuffer, token))
             {
                 throw new IpcException("connection is closed");
             }
@@ -67,7 +65,7 @@ namespace Google.Play.Games.Ipc
                     Array.Resize(ref buffer, (int)Math.Min(numBytes, 2L * buffer.Length));
                 }
                 int numBytesReadNow = await byteReader.ReadAsync(buffer, numBytesRead,
-                    buffer.Length - numBytesRead, combinedToken);
+                    buffer.Length - numBytesRead, token);
                 if (numBytesReadNow <= 0)
                 {
                     throw new IpcException("Stream is closed");

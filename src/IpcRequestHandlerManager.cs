@@ -96,11 +96,11 @@ namespace Google.Play.Games.Ipc
                 return;
             }
             // Remove all registered request handlers.
-            foreach (var requestHandlerHandler in _registeredRequestHandlerTypes.Keys.ToList())
+            foreach (var requestCase in _registeredRequestHandlerTypes.Keys.ToList())
             {
                 // A snapshot of the keys is walked, so a concurrent removal cannot change the loop
                 // while it runs.
-                _ipcDispatcher.RemoveRequestHandler(requestHandlerHandler);
+                _ipcDispatcher.RemoveRequestHandler(requestCase);
             }
             _registeredRequestHandlerTypes.Clear();
         }

@@ -66,7 +66,7 @@ namespace Google.Play.Games.Ipc
         /// <param name="inStream">In stream; must have CanRead==true.</param>
         /// <param name="outStream">Out stream; must have CanWrite == true.</param>
         /// <param name="datagramParser">Datagram parser, usually obtained
-        /// via method Parser on the datagram type TDatagam.</param>
+        /// via method Parser on the datagram type TDatagram.</param>
         /// <param name="requireHandshake">Whether handshake is required.</param>
         /// <exception cref="System.ArgumentException">If inStream.CanRead !=
         /// true; If outStream.CanWrite != true.</exception>
@@ -129,7 +129,7 @@ namespace Google.Play.Games.Ipc
         // that is not an exception thrown by the pipe I/O system.
         private void InvalidateForReason(string reason)
         {
-            _log.Warn($"{reason}");
+            _log.Warn(reason);
             _log.Warn($"Invalidating pipes.");
             Invalidate();
         }
@@ -198,7 +198,7 @@ namespace Google.Play.Games.Ipc
                         Encoding.ASCII.GetString(receivedBytes) != Sync)
                     {
                         InvalidateForReason("Pipe handshake failed for " +
-                            Environment.CommandLine + ": " + "got from the remote end " + "\"" +
+                            Environment.CommandLine + ": got from the remote end \"" +
                             Encoding.ASCII.GetString(receivedBytes, 0, receivedCount) + "\"");
                         return;
                     }
@@ -253,7 +253,7 @@ namespace Google.Play.Games.Ipc
                         Encoding.ASCII.GetString(receiveBytes) != Sync)
                     {
                         InvalidateForReason("Pipe handshake failed for " +
-                            Environment.CommandLine + ": " + "got from the remote end " + "\"" +
+                            Environment.CommandLine + ": got from the remote end \"" +
                             Encoding.ASCII.GetString(receiveBytes, 0, receivedCount) + "\"");
                         return;
                     }

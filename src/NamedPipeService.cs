@@ -24,8 +24,7 @@ namespace Google.Play.Games.Ipc
 
         public IMessageNamedPipe CreateMessageNamedPipe(string pipeName)
         {
-            // 1000 bytes matches the default buffer size of MessageNamedPipe.
-            return new MessageNamedPipe(pipeName, 1000);
+            return new MessageNamedPipe(pipeName);
         }
 
         public IByteNamedPipe CreateByteNamedPipe(

@@ -508,15 +508,10 @@ namespace Google.Play.Games.Ipc
                     return;
                 }
 
-                // A pipe read may return only part of the bytes asked for; read the rest.
-                _inboxBytesRead += numBytesRead;
-                if (_inboxBytesRead < 4)
+                if (!IsFilledElseReadRest(frameLengthBuffer, numBytesRead, ReceivedFrameLength))
                 {
-                    _inStream.BeginRead(frameLengthBuffer, _inboxBytesRead, 4 - _inboxBytesRead,
-                                        ReceivedFrameLength, frameLengthBuffer);
                     return;
                 }
-                _inboxBytesRead = 0;
                 int frameLength = BitConverter.ToInt32(frameLengthBuffer, 0);
                 if (frameLength < 0)
                 {
@@ -541,6 +536,22 @@ namespace Google.Play.Games.Ipc
             }
         }
 
+        // A pipe read may return only part of the bytes asked for. Returns true when the buffer
+        // is full; else begins a read for the rest into it, with the same callback, and returns
+        // false.
+        private bool IsFilledElseReadRest(byte[] buffer, int numBytesRead, AsyncCallback callback)
+        {
+            _inboxBytesRead += numBytesRead;
+            if (_inboxBytesRead < buffer.Length)
+            {
+                _inStream.BeginRead(buffer, _inboxBytesRead, buffer.Length - _inboxBytesRead,
+                    callback, buffer);
+                return false;
+            }
+            _inboxBytesRead = 0;
+            return true;
+        }
+
         private void ReceivedDatagram(IAsyncResult asyncResult)
         {
             TDatagram datagram;
@@ -555,14 +566,10 @@ namespace Google.Play.Games.Ipc
                     return;
                 }
 
-                _inboxBytesRead += numBytesRead;
-                if (_inboxBytesRead < delimitedBuffer.Length)
+                if (!IsFilledElseReadRest(delimitedBuffer, numBytesRead, ReceivedDatagram))
                 {
-                    _inStream.BeginRead(delimitedBuffer, _inboxBytesRead,
-                        delimitedBuffer.Length - _inboxBytesRead, ReceivedDatagram, delimitedBuffer);
                     return;
                 }
-                _inboxBytesRead = 0;
 
                 datagram = _datagramParser.ParseFrom(delimitedBuffer);
             }
